@@ -10,6 +10,8 @@ using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using MelonCoroutines = MelonLoader.MelonCoroutines;
 
+[assembly: MelonInfo(typeof(BetterLab.Core), "BetterLab", "1.0.0", "BetterLab")]
+
 namespace BetterLab;
 
 public sealed partial class Core : MelonMod
@@ -71,7 +73,7 @@ public sealed partial class Core : MelonMod
             // Reset read the asset that Refresh just found.
             RefreshCamera(force: true);
             Pipeline.Refresh();
-            Pipeline.Apply(forceFeatures: true);
+            Pipeline.Apply(restoreGame: true);
             DynamicResolution.Reset();
             Weather.OnLevelLoaded();
             dirty = true;
@@ -113,7 +115,7 @@ public sealed partial class Core : MelonMod
                     DynamicResolution.Reset();   // different asset -> measure and cap from scratch
                     dirty = true;
                 }
-                else if (Settings.Enabled) Pipeline.Apply(forceFeatures: false); // catch game rebuilds
+                else if (Settings.Enabled) Pipeline.Apply(restoreGame: false); // catch game rebuilds
             }
             if (dirty)
             {
@@ -127,7 +129,7 @@ public sealed partial class Core : MelonMod
                 }
                 else
                 {
-                    Pipeline.Apply(forceFeatures: true);
+                    Pipeline.Apply(restoreGame: true);
                 }
                 // Texture changes are applied only when the mode actually changed or a preset
                 // asked for it, since reapplying textures is heavy.

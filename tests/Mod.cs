@@ -1,0 +1,48 @@
+using BoneLib.BoneMenu;
+using GameHost;
+using UnityEngine.Rendering;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BetterLab.Tests;
+
+/// <summary>
+/// The mod keeps static state, so every test shares one loaded mod and level, started from no
+/// preferences file (every setting at its default), with the console kept to be read.
+/// </summary>
+public static class Mod
+{
+    private static readonly StringWriter log = new();
+    public static readonly string UserData = Path.Combine(AppContext.BaseDirectory, "UserData");
+    public static readonly string StartLog;
+
+    static Mod()
+    {
+        Directory.CreateDirectory(UserData);
+        File.Delete(Path.Combine(UserData, "MelonPreferences.cfg"));
+        Console.SetOut(log);
+        Game.Start(Path.Combine(AppContext.BaseDirectory, "BetterLab.dll"));
+        Game.Wait(4);
+        StartLog = log.ToString();
+    }
+
+    /// <summary>Runs the start's commands and gives what they printed.</summary>
+    public static string Run(params string[] commands)
+    {
+        int from = log.GetStringBuilder().Length;
+        foreach (var c in commands) Game.Run(c);
+        return log.ToString()[from..];
+    }
+
+    /// <summary>Every setting back at its default, on a freshly loaded level, with the game at 90 FPS.</summary>
+    public static void Defaults() => Run("frame 11.111", "BetterLab On/Off true", "Preset Balanced", "Reapply preset", "Weather Level",
+        "Weather intensity 1", "Weather options/Weather sounds true", "Weather options/Weather volume 0.8",
+        "Weather options/Lightning (storm) true", "level", "wait 4");
+
+    public static T Menu<T>(string path) where T : Element => (T)Game.Menu()[path];
+
+    /// <summary>What the camera renders: the volume stack's value of a parameter.</summary>
+    public static TV Stack<TC, TV>(Func<TC, VolumeParameter<TV>> param) where TC : VolumeComponent
+        => param((TC)VolumeManager.instance.stack.GetComponent(Il2CppInterop.Runtime.Il2CppType.Of<TC>())).value;
+}

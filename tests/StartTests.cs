@@ -1,0 +1,22 @@
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using Xunit;
+
+namespace BetterLab.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void LoadingTheModAndALevelEndsReadyWithTheDefaultsApplied()
+    {
+        Assert.Contains("BetterLab ready: ON, preset Balanced, weather Level", Mod.StartLog);
+        Assert.Contains("BetterLab status: ON, preset Balanced", Mod.StartLog);
+
+        Mod.Defaults();
+        var asset = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
+        Assert.Equal(1.1f, asset.renderScale, 3);
+        Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
+        Assert.Equal(10f + 5f, Mod.Stack<ColorAdjustments, float>(c => c.contrast));
+    }
+}
