@@ -172,7 +172,7 @@ namespace GameHost
             }
         }
 
-        /// <summary>Presses an element as a player does until it shows the value, then lets a frame run.</summary>
+        /// <summary>Presses an element as a player does until it shows the value, says what it shows, then lets a frame run.</summary>
         private static void Press(string line)
         {
             var menu = Menu();
@@ -189,6 +189,14 @@ namespace GameHost
                 && fv >= f.MinValue - 1e-4f && fv <= f.MaxValue + 1e-4f && MathF.Abs((fv - f.Value) / f.Increment - MathF.Round((fv - f.Value) / f.Increment)) < 1e-3f)
                 for (int n = (int)MathF.Round((fv - f.Value) / f.Increment), i = 0; i < Math.Abs(n); i++) f.Press(Math.Sign(n));
             else { Console.WriteLine($"'{path}' has no value '{value}'"); return; }
+            var shown = el switch
+            {
+                BoolElement b => b.Value.ToString(),
+                EnumElement e => e.Value.ToString(),
+                FloatElement f => f.Value.ToString("0.###", CultureInfo.InvariantCulture),
+                _ => null,
+            };
+            if (shown != null) Console.WriteLine($"menu {path}: {shown}");
             Frame();
         }
     }

@@ -19,4 +19,12 @@ public class StartTests
         Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
         Assert.Equal(10f + 5f, Mod.Stack<ColorAdjustments, float>(c => c.contrast));
     }
+
+    [Fact]
+    public void ShowStatsNotifiesOnOffThePresetTheRenderScaleAndTheWeather()
+    {
+        Mod.Defaults();
+        var shown = Mod.Run("Show stats");
+        Assert.Matches(@"\[Notification\] BetterLab: ON, preset Balanced; .*render scale 1\.10 .*; weather Level", shown);
+    }
 }
