@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using BoneLib.BoneMenu;
 using GameHost;
 using UnityEngine.Rendering;
@@ -16,11 +17,12 @@ public static class Mod
     private static readonly StringWriter log = new();
     public static readonly string UserData = Path.Combine(AppContext.BaseDirectory, "UserData");
     public static readonly string StartLog;
+    public static readonly string Prefs = Path.Combine(UserData, "MelonPreferences.cfg");
 
     static Mod()
     {
         Directory.CreateDirectory(UserData);
-        File.Delete(Path.Combine(UserData, "MelonPreferences.cfg"));
+        File.Delete(Prefs);
         Console.SetOut(log);
         Game.Start(Path.Combine(AppContext.BaseDirectory, "BetterLab.dll"));
         Game.Wait(4);
@@ -45,4 +47,17 @@ public static class Mod
     /// <summary>What the camera renders: the volume stack's value of a parameter.</summary>
     public static TV Stack<TC, TV>(Func<TC, VolumeParameter<TV>> param) where TC : VolumeComponent
         => param((TC)VolumeManager.instance.stack.GetComponent(Il2CppInterop.Runtime.Il2CppType.Of<TC>())).value;
+
+    /// <summary>Starts the example afresh as its own program, beside these tests' UserData, and gives its output.</summary>
+    public static string Example(params string[] commands)
+    {
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll"))
+        { RedirectStandardInput = true, RedirectStandardOutput = true };
+        using var p = Process.Start(start)!;
+        p.StandardInput.Write(string.Join("\n", commands) + "\n");
+        p.StandardInput.Close();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
 }
