@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using BoneLib.BoneMenu;
 using GameHost;
+using UnityEngine;
 using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,6 +43,16 @@ public static class Mod
     public static void Defaults() => Run("frame 11.111", "BetterLab On/Off true", "Preset Balanced", "Reapply preset", "Weather Level",
         "Weather intensity 1", "Weather options/Weather sounds true", "Weather options/Weather volume 0.8",
         "Weather options/Lightning (storm) true", "level", "wait 4");
+
+    /// <summary>The game's active pipeline asset.</summary>
+    public static UniversalRenderPipelineAsset Asset => (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
+
+    public static Texture2D Texture(string name)
+        => Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<Texture2D>()).OfType<Texture2D>().Single(t => t.name == name);
+
+    /// <summary>Values as a line, numbers to two decimals, to compare at once.</summary>
+    public static string Show(params object[] values)
+        => string.Join(" ", values.Select(v => v is float f ? f.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
 
     public static T Menu<T>(string path) where T : Element => (T)Game.Menu()[path];
 

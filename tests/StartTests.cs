@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 
@@ -14,8 +13,7 @@ public class StartTests
         Assert.Contains("BetterLab status: ON, preset Balanced", Mod.StartLog);
 
         Mod.Defaults();
-        var asset = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
-        Assert.Equal(1.1f, asset.renderScale, 3);
+        Assert.Equal(1.1f, Mod.Asset.renderScale, 3);
         Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
         Assert.Equal(10f + 5f, Mod.Stack<ColorAdjustments, float>(c => c.contrast));
     }
