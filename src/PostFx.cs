@@ -220,7 +220,7 @@ namespace BetterLab
         {
             if (mk == null) return;
 
-            BloomMode mode = on ? Settings.Bloom : BloomMode.Off;
+            BloomMode mode = on ? Settings.Bloom : BloomMode.Game;
             // Weather scales intensity multiplicatively. For example, Normal mode with w.bloom =
             // 0.2 gives 3 × 1.2 = 3.6.
             float weather = 1f + w.bloom;
@@ -256,10 +256,10 @@ namespace BetterLab
                     break;
             }
 
-            // Turning the mod off also releases the quality override, so the level's own glow
+            // Game, and turning the mod off, release the quality override, so the level's own glow
             // quality returns.
             Quality4 q = on ? Settings.BloomQuality : Quality4.Off;
-            if (q == Quality4.Off)
+            if (q == Quality4.Off || q == Quality4.Game)
                 Off(mk.quality);
             else
             {
@@ -323,9 +323,9 @@ namespace BetterLab
         {
             if (hbao == null) return;
             AoMode m = on ? Settings.Ao : AoMode.Off;
-            // Every HBAO parameter that any mode sets is released here, so switching from UltraGI
-            // to Off leaves no colour bleeding or saturation behind.
-            if (m == AoMode.Off)
+            // Every HBAO parameter that any mode sets is released here, for Off and for Game, so
+            // switching from UltraGI to Off leaves no colour bleeding or saturation behind.
+            if (m == AoMode.Off || m == AoMode.Game)
             {
                 Off(hbao.intensity); Off(hbao.quality); Off(hbao.resolution);
                 Off(hbao.radius); Off(hbao.mode); Off(hbao.blurType);
@@ -387,10 +387,10 @@ namespace BetterLab
 
         private static void ApplyGrading(bool on, Grade w, float flash)
         {
-            ToneMap tm = on ? Settings.Tonemap : ToneMap.Off;
+            ToneMap tm = on ? Settings.Tonemap : ToneMap.Game;
             if (tone != null)
             {
-                if (tm == ToneMap.Off) Off(tone.mode);
+                if (tm == ToneMap.Game) Off(tone.mode);
                 else P(tone.mode, tm switch
                 {
                     ToneMap.Neutral => TonemappingMode.Neutral,
@@ -476,7 +476,7 @@ namespace BetterLab
         private static void ApplyVolumetrics(bool on)
         {
             if (volumetrics == null) return;
-            GodRays g = on ? Settings.GodRays : GodRays.Off;
+            GodRays g = on ? Settings.GodRays : GodRays.Game;
 
             // The base view distance is the map's own; the rays are a
             // fraction of it, which keeps the fog pass cheap as well as moody.

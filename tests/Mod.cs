@@ -50,6 +50,20 @@ public static class Mod
     public static Texture2D Texture(string name)
         => Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<Texture2D>()).OfType<Texture2D>().Single(t => t.name == name);
 
+    /// <summary>The mod's volume (priority 100) and the level's own.</summary>
+    public static Volume Ours => VolumeManager.instance.m_Volumes.Single(v => v.priority == 100);
+    public static Volume Level => VolumeManager.instance.m_Volumes.Single(v => v.priority == 0);
+
+    /// <summary>The level volume's own effect of that type, added when it has none.</summary>
+    public static TC LevelEffect<TC>() where TC : VolumeComponent
+        => Level.sharedProfile.components.OfType<TC>().FirstOrDefault() ?? (TC)Level.sharedProfile.Add(Il2CppInterop.Runtime.Il2CppType.Of<TC>(), false);
+
+    public static void Set<T>(VolumeParameter<T> p, T value)
+    {
+        p.overrideState = true;
+        p.value = value;
+    }
+
     /// <summary>Values as a line, numbers to two decimals, to compare at once.</summary>
     public static string Show(params object[] values)
         => string.Join(" ", values.Select(v => v is float f ? f.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
