@@ -64,6 +64,8 @@ public sealed partial class Core : MelonMod
 
     private static IEnumerator AfterLevelLoad()
     {
+        // The new level's fog is its own only until the weather writes into it again.
+        Weather.OnLevelLoading();
         // Two frames, not one: the first frame after load still has the previous camera stack.
         yield return null;                      // let the new level's components and camera stack initialize
         yield return null;

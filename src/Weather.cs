@@ -234,6 +234,9 @@ namespace BetterLab
             Retarget(instant: true);
         }
 
+        // Nothing is written into a new level's fog and sun until OnLevelLoaded has captured them.
+        public static void OnLevelLoading() => levelCaptured = false;
+
         static void CaptureLevel()
         {
             try

@@ -42,13 +42,13 @@ public class GraphicsTests
         var shown = Mod.Run("Graphics/Textures UltraSharp");
         Assert.Contains("textures UltraSharp: 2 set (mip bias -0.6)", shown);
         foreach (var name in new[] { "Wall_Albedo", "Floor_Normal" })
-            Assert.Equal((-0.6f, 16), (Mod.Texture(name).mipMapBias, Mod.Texture(name).anisoLevel));
+            Assert.Equal((-0.6f, 16), (Mod.Find<Texture2D>(name).mipMapBias, Mod.Find<Texture2D>(name).anisoLevel));
         foreach (var name in new[] { "Lightmap-0_comp_light", "UI_Font" })
-            Assert.Equal((0f, 1), (Mod.Texture(name).mipMapBias, Mod.Texture(name).anisoLevel));
+            Assert.Equal((0f, 1), (Mod.Find<Texture2D>(name).mipMapBias, Mod.Find<Texture2D>(name).anisoLevel));
 
         shown = Mod.Run("Graphics/Textures Game");
         Assert.Contains("textures Game: 0 set (mip bias 0), 2 restored", shown);
-        Assert.Equal((0f, 1), (Mod.Texture("Wall_Albedo").mipMapBias, Mod.Texture("Wall_Albedo").anisoLevel));
+        Assert.Equal((0f, 1), (Mod.Find<Texture2D>("Wall_Albedo").mipMapBias, Mod.Find<Texture2D>("Wall_Albedo").anisoLevel));
     }
 
     [Fact]

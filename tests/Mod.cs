@@ -47,8 +47,10 @@ public static class Mod
     /// <summary>The game's active pipeline asset.</summary>
     public static UniversalRenderPipelineAsset Asset => (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
 
-    public static Texture2D Texture(string name)
-        => Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<Texture2D>()).OfType<Texture2D>().Single(t => t.name == name);
+    public static IEnumerable<T> All<T>() where T : UnityEngine.Object
+        => Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<T>()).OfType<T>();
+
+    public static T Find<T>(string name) where T : UnityEngine.Object => All<T>().Single(t => t.name == name);
 
     /// <summary>The mod's volume (priority 100) and the level's own.</summary>
     public static Volume Ours => VolumeManager.instance.m_Volumes.Single(v => v.priority == 100);
@@ -64,9 +66,9 @@ public static class Mod
         p.value = value;
     }
 
-    /// <summary>Values as a line, numbers to two decimals, to compare at once.</summary>
+    /// <summary>Values as a line, numbers to three decimals, to compare at once.</summary>
     public static string Show(params object[] values)
-        => string.Join(" ", values.Select(v => v is float f ? f.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
+        => string.Join(" ", values.Select(v => v is float f ? f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
 
     public static T Menu<T>(string path) where T : Element => (T)Game.Menu()[path];
 
