@@ -6,10 +6,7 @@ using UnityEngine;
 
 namespace BoneLib
 {
-    public struct LevelInfo
-    {
-        public string title;
-    }
+    public struct LevelInfo { }
 
     public static class Hooking
     {
@@ -29,16 +26,11 @@ namespace BoneLib.BoneMenu
     /// <summary>A page keeps its elements in order; a sub page stands in it as a link.</summary>
     public sealed class Page
     {
-        public static Page Root { get; } = new("Root", Color.white);
+        public static Page Root { get; } = new("Root");
         public string Name { get; }
-        public Color Color { get; }
         public readonly List<Element> Elements = new();
 
-        private Page(string name, Color color)
-        {
-            Name = name;
-            Color = color;
-        }
+        private Page(string name) => Name = name;
 
         private T Add<T>(T e) where T : Element
         {
@@ -48,32 +40,31 @@ namespace BoneLib.BoneMenu
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var p = new Page(name, color);
+            var p = new Page(name);
             if (createLink) Add(new PageLinkElement(p));
             return p;
         }
 
-        public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new BoolElement(name, color, value, callback));
-        public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback) => Add(new EnumElement(name, color, value, callback));
-        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
+        public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new BoolElement(name, value, callback));
+        public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback) => Add(new EnumElement(name, value, callback));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
 
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback)
-            => Add(new FloatElement(name, color, startingValue, increment, minValue, maxValue, callback));
+            => Add(new FloatElement(name, startingValue, increment, minValue, maxValue, callback));
     }
 
     /// <summary>Setting Value only moves the widget; Press is the player's press and calls back.</summary>
     public abstract class Element
     {
         public string ElementName { get; }
-        public Color ElementColor { get; }
-        protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        protected Element(string name) => ElementName = name;
         public abstract void Press(int step = 1);
     }
 
     public sealed class PageLinkElement : Element
     {
         public Page LinkedPage { get; }
-        public PageLinkElement(Page page) : base(page.Name, page.Color) => LinkedPage = page;
+        public PageLinkElement(Page page) : base(page.Name) => LinkedPage = page;
         public override void Press(int step = 1) { }
     }
 
@@ -81,7 +72,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> callback;
         public bool Value { get; set; }
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; this.callback = callback; }
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name) { Value = value; this.callback = callback; }
         public override void Press(int step = 1) => callback(Value = !Value);
     }
 
@@ -90,7 +81,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<Enum> callback;
         public Enum Value { get; set; }
-        public EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color) { Value = value; this.callback = callback; }
+        public EnumElement(string name, Enum value, Action<Enum> callback) : base(name) { Value = value; this.callback = callback; }
 
         public override void Press(int step = 1)
         {
@@ -109,7 +100,7 @@ namespace BoneLib.BoneMenu
         public float MinValue { get; }
         public float MaxValue { get; }
 
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
+        public FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
         {
             Value = value;
             Increment = increment;
@@ -124,14 +115,14 @@ namespace BoneLib.BoneMenu
     public sealed class FunctionElement : Element
     {
         private readonly Action callback;
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) => this.callback = callback;
+        public FunctionElement(string name, Action callback) : base(name) => this.callback = callback;
         public override void Press(int step = 1) => callback();
     }
 }
 
 namespace BoneLib.Notifications
 {
-    public enum NotificationType { Information, Warning, Error, Success }
+    public enum NotificationType { Information }
 
     public sealed class Notification
     {

@@ -102,7 +102,7 @@ namespace GameHost
             foreach (var (name, size, mips) in new[] { ("Wall_Albedo", 1024, true), ("Floor_Normal", 512, true), ("Lightmap-0_comp_light", 1024, true), ("UI_Font", 256, false) })
                 Keep(new Texture2D(size, size, TextureFormat.RGBA32, mips) { name = name });
 
-            Hooking.LevelLoaded(new LevelInfo { title = "Test Lab" });
+            Hooking.LevelLoaded(new LevelInfo());
         }
 
         private static T Keep<T>(T o) where T : Object
@@ -127,10 +127,9 @@ namespace GameHost
         {
             float dt = FrameMs / 1000f;
             Time.unscaledDeltaTime = dt;
-            Time.deltaTime = dt * Time.timeScale;
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
-            Time.time += Time.deltaTime;
+            Time.time += dt * Time.timeScale;
             MelonCoroutines.Step();
             mod.OnUpdate();
             mod.OnLateUpdate();

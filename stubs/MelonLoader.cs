@@ -14,17 +14,7 @@ namespace MelonLoader
     public sealed class MelonInfoAttribute : Attribute
     {
         public Type SystemType { get; }
-        public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        {
-            SystemType = type;
-            Name = name;
-            Version = version;
-            Author = author;
-        }
+        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null) => SystemType = type;
     }
 
     public abstract class MelonMod

@@ -170,7 +170,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => values[n] = c;
         public void SetFloat(string n, float f) => values[n] = f;
         public void SetVector(string n, Vector4 v) => values[n] = v;
-        public Color GetColor(string n) => values.TryGetValue(n, out var v) ? (Color)v : default;
         public float GetFloat(string n) => values.TryGetValue(n, out var v) ? (float)v : 0f;
     }
 
@@ -335,7 +334,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -491,8 +489,7 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
-        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
+        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline;
     }
 
     public abstract class VolumeParameter
@@ -573,13 +570,13 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum ShadowResolution { _256 = 256, _512 = 512, _1024 = 1024, _2048 = 2048, _4096 = 4096 }
+    public enum ShadowResolution { _1024 = 1024, _2048 = 2048, _4096 = 4096 }
     public enum UpscalingFilterSelection { Auto, Linear, Point, FSR }
     public enum Downsampling { None, _2xBilinear, _4xBox, _4xBilinear }
     public enum ColorGradingMode { LowDynamicRange, HighDynamicRange }
     public enum VolumeFrameworkUpdateMode { EveryFrame, ViaScripting, UsePipelineSettings }
     public enum TonemappingMode { None, Neutral, ACES }
-    public enum FilmGrainLookup { Thin1, Thin2, Medium1 }
+    public enum FilmGrainLookup { Thin1, Thin2 }
 
     /// <summary>The pipeline asset with URP's defaults, plus the game's SSR and FSR fields.</summary>
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
