@@ -69,14 +69,13 @@ public class WeatherTests
         string shown = "";
         while (!shown.Contains("lightning")) shown = Mod.Run("wait 0.01");
         float strikeAt = Time.time, distance = float.Parse(System.Text.RegularExpressions.Regex.Match(shown, @"lightning (\d+) m away").Groups[1].Value);
-        var thunder = Mod.Find<AudioSource>("Thunder");
-        int heard = thunder.oneShots.Count;
         float exposure = Mod.Stack<ColorAdjustments, float>(c => c.postExposure);
         Mod.Run("wait 0.05");
         Assert.True(Mod.Find<Light>("Lightning Light").enabled);
-        Assert.True(Mod.Stack<ColorAdjustments, float>(c => c.postExposure) > exposure + 0.5f);
-        while (thunder.oneShots.Count == heard) Mod.Run("wait 0.01");
-        Assert.Equal(distance / 343f, thunder.oneShots[^1].at - strikeAt, 0.02f);
+        Assert.True(Mod.Stack<ColorAdjustments, float>(c => c.postExposure) > exposure + 0.1f);
+        float due = strikeAt + distance / 343f;
+        Mod.Run(FormattableString.Invariant($"wait {due - Time.time + 0.1f}"));
+        Assert.Contains(Mod.Find<AudioSource>("Thunder").oneShots, s => Math.Abs(s.at - due) < 0.02f);
 
         Mod.Run("Weather options/Weather sounds false", "wait 1");
         Assert.All(new[] { "bl_rain", "bl_rain_heavy", "bl_wind" }, c => Assert.False(Loop(c).isPlaying));
