@@ -64,7 +64,7 @@ public sealed partial class Core : MelonMod
 
     private static IEnumerator AfterLevelLoad()
     {
-        // The new level's fog is its own only until the weather writes into it again.
+        // Weather stays out of the new level's fog until it has captured the level's own.
         Weather.OnLevelLoading();
         // Two frames, not one: the first frame after load still has the previous camera stack.
         yield return null;                      // let the new level's components and camera stack initialize

@@ -1,6 +1,7 @@
 namespace BetterLab;
 
-// The options that Settings keeps by name; each lists the members of its entry's description, in order.
+// The options that Settings keeps by name, with the members of each entry's description in order;
+// Quality4.Off is what PostFx uses while the mod is off.
 public enum Preset { Vanilla, Performance, Balanced, Quality, Ultra, RTX, Custom }
 public enum ResMode { Game, Fixed, Auto }
 public enum Msaa { Game, Off, X2, X4, X8 }
