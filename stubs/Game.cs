@@ -185,8 +185,9 @@ namespace GameHost
             else if (el is EnumElement e && Enum.TryParse(e.Value.GetType(), value, true, out var ev) && Enum.IsDefined(e.Value.GetType(), ev))
                 while (!e.Value.Equals(ev)) e.Press();
             else if (el is FloatElement f && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var fv)
-                && fv >= f.MinValue - 1e-4f && fv <= f.MaxValue + 1e-4f && MathF.Abs((fv - f.Value) / f.Increment - MathF.Round((fv - f.Value) / f.Increment)) < 1e-3f)
-                for (int n = (int)MathF.Round((fv - f.Value) / f.Increment), i = 0; i < Math.Abs(n); i++) f.Press(Math.Sign(n));
+                && fv >= f.MinValue - 1e-4f && fv <= f.MaxValue + 1e-4f && MathF.Round((fv - f.Value) / f.Increment) is var n
+                && MathF.Abs((fv - f.Value) / f.Increment - n) < 1e-3f)
+                for (int i = 0; i < MathF.Abs(n); i++) f.Press(MathF.Sign(n));
             else { Console.WriteLine($"'{path}' has no value '{value}'"); return; }
             var shown = el switch
             {

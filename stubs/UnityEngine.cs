@@ -554,15 +554,16 @@ namespace UnityEngine.Rendering
         {
             var c = (VolumeComponent)Activator.CreateInstance(type.SystemType);
             var mine = c.Parameters;
-            var vols = VolumeManager.instance.m_Volumes.Where(v => v.isActiveAndEnabled && v.isGlobal && v.weight > 0)
-                .OrderByDescending(v => v.priority).ToList();
+            var theirs = VolumeManager.instance.m_Volumes.Where(v => v.isActiveAndEnabled && v.isGlobal && v.weight > 0)
+                .OrderByDescending(v => v.priority)
+                .Select(v => (v.HasInstantiatedProfile() ? v.profile : v.sharedProfile)?.components
+                    .FirstOrDefault(x => x.active && x.GetType() == type.SystemType)?.Parameters)
+                .Where(p => p != null).ToList();
             for (int i = 0; i < mine.Length; i++)
-                foreach (var v in vols)
-                {
-                    var from = (v.HasInstantiatedProfile() ? v.profile : v.sharedProfile)?.components
-                        .FirstOrDefault(x => x.active && x.GetType() == type.SystemType)?.Parameters[i];
-                    if (from is { overrideState: true }) { mine[i].Take(from); break; }
-                }
+            {
+                var from = theirs.Select(p => p[i]).FirstOrDefault(p => p.overrideState);
+                if (from != null) mine[i].Take(from);
+            }
             return c;
         }
     }
