@@ -9,9 +9,7 @@ using System.Linq;
 using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
-using Il2CppHorizonBasedAmbientOcclusion.Universal;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppMK.Glow.URP;
 using MelonLoader;
 using UnityEngine;
@@ -113,7 +111,8 @@ namespace GameHost
 
         private static T Effect<T>(Volume v) where T : VolumeComponent => v.sharedProfile.Add(Il2CppType.Of<T>(), false).Cast<T>();
 
-        private static void Set<T>(VolumeParameter<T> p, T v)
+        /// <summary>Gives a volume parameter its own value, as a level's volume does.</summary>
+        public static void Set<T>(VolumeParameter<T> p, T v)
         {
             p.overrideState = true;
             p.value = v;

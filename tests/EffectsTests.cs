@@ -1,3 +1,4 @@
+using GameHost;
 using Il2CppHorizonBasedAmbientOcclusion.Universal;
 using Il2CppMK.Glow.URP;
 using UnityEngine.Rendering;
@@ -49,14 +50,14 @@ public class EffectsTests
     public void AGradeIsTheLevelsValuePlusTheOffsetWithinItsClampsAndTheLevelsVignetteIsAFloor()
     {
         Mod.Defaults();
-        Mod.Set(Mod.LevelEffect<ColorAdjustments>().contrast, 90f);
-        Mod.Set(Mod.LevelEffect<Vignette>().intensity, 0.4f);
-        Mod.Set(Mod.LevelEffect<Volumetrics>().FogViewDistance, 50f);
+        Game.Set(Mod.LevelEffect<ColorAdjustments>().contrast, 90f);
+        Game.Set(Mod.LevelEffect<Vignette>().intensity, 0.4f);
+        Game.Set(Mod.LevelEffect<Volumetrics>().FogViewDistance, 50f);
         Mod.Run("Effects/Contrast 21", "Effects/Saturation 13", "Effects/God rays Normal");
         Assert.Equal("100 18 0.4 40", Mod.Show(Mod.Stack<ColorAdjustments, float>(c => c.contrast), Mod.Stack<ColorAdjustments, float>(c => c.saturation),
             Mod.Stack<Vignette, float>(c => c.intensity), Mod.Stack<Volumetrics, float>(c => c.FogViewDistance)));
 
-        Mod.Set(Mod.LevelEffect<Volumetrics>().FogViewDistance, 1000f);
+        Game.Set(Mod.LevelEffect<Volumetrics>().FogViewDistance, 1000f);
         Mod.Run("Effects/Vignette 0.5");
         Assert.Equal("0.5 150", Mod.Show(Mod.Stack<Vignette, float>(c => c.intensity), Mod.Stack<Volumetrics, float>(c => c.FogViewDistance)));
     }
@@ -65,9 +66,9 @@ public class EffectsTests
     public void GameLeavesTheLevelsOwnValue()
     {
         Mod.Defaults();
-        Mod.Set(Mod.LevelEffect<Tonemapping>().mode, TonemappingMode.Neutral);
-        Mod.Set(Mod.LevelEffect<MKGlow>().quality, Il2CppMK.Glow.Quality.Low);
-        Mod.Set(Mod.LevelEffect<HBAO>().intensity, 0.9f);
+        Game.Set(Mod.LevelEffect<Tonemapping>().mode, TonemappingMode.Neutral);
+        Game.Set(Mod.LevelEffect<MKGlow>().quality, Il2CppMK.Glow.Quality.Low);
+        Game.Set(Mod.LevelEffect<HBAO>().intensity, 0.9f);
         Mod.Run("Effects/Bloom quality Game", "Effects/Bloom Game", "Effects/God rays Game", "wait 1");
         Assert.Equal("Neutral Low 2 0.9 Normal Reconstruct4Samples 200", Mod.Show(Mod.Stack<Tonemapping, TonemappingMode>(c => c.mode),
             Mod.Stack<MKGlow, Il2CppMK.Glow.Quality>(c => c.quality), Mod.Stack<MKGlow, float>(c => c.bloomIntensity), Mod.Stack<HBAO, float>(c => c.intensity),

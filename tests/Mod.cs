@@ -60,12 +60,6 @@ public static class Mod
     public static TC LevelEffect<TC>() where TC : VolumeComponent
         => Level.sharedProfile.components.OfType<TC>().FirstOrDefault() ?? (TC)Level.sharedProfile.Add(Il2CppInterop.Runtime.Il2CppType.Of<TC>(), false);
 
-    public static void Set<T>(VolumeParameter<T> p, T value)
-    {
-        p.overrideState = true;
-        p.value = value;
-    }
-
     /// <summary>Values as a line, numbers to three decimals, to compare at once.</summary>
     public static string Show(params object[] values)
         => string.Join(" ", values.Select(v => v is float f ? f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
