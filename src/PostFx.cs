@@ -482,13 +482,12 @@ namespace BetterLab
             // fraction of it, which keeps the fog pass cheap as well as moody.
             float baseDist = (g == GodRays.Normal || g == GodRays.Strong)
                 ? Base<Volumetrics>(c => c.FogViewDistance, 50f) : 50f;
-            // Off uses 3000 m so that any weather distance wins the Min below. The default case of
-            // 0 means no fog override unless weather supplies one. For example, a base of 200 m
-            // gives 120 m on Normal and 80 m on Strong, and a base of 50 m gives 30 m, clamped up
-            // to 40 m on Normal.
+            // Off, like the default case, gives 0: no fog override unless weather supplies one, so
+            // the level keeps its own distance. For example, a base of 200 m gives 120 m on Normal
+            // and 80 m on Strong, and a base of 50 m gives 30 m, clamped up to 40 m on Normal.
             float dist = g switch
             {
-                GodRays.Off => 3000f,
+                GodRays.Off => 0f,
                 GodRays.Normal => Mathf.Clamp(baseDist * 0.6f, 40f, 150f),
                 GodRays.Strong => Mathf.Clamp(baseDist * 0.4f, 30f, 100f),
                 _ => 0f,

@@ -35,7 +35,9 @@ public class EffectsTests
     public void OffHandsEveryParameterBackToTheLevel()
     {
         Mod.Defaults();
-        Mod.Run("Effects/Bloom Off", "Effects/God rays Off", "Effects/Tonemapping ACES", "Graphics/Ambient occlusion High", "Effects/Film grain 0.5", "Weather Fog", "wait 6");
+        Mod.Run("Effects/Bloom Off", "Effects/God rays Off", "Effects/Tonemapping ACES", "Graphics/Ambient occlusion High", "Effects/Film grain 0.5");
+        Assert.Equal(200f, Mod.Stack<Volumetrics, float>(c => c.FogViewDistance));
+        Mod.Run("Weather Fog", "wait 6");
         Assert.Equal("0 20", Mod.Show(Mod.Stack<MKGlow, float>(c => c.bloomIntensity), Mod.Stack<Volumetrics, float>(c => c.FogViewDistance)));
 
         Mod.Run("BetterLab On/Off false");
