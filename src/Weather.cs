@@ -521,7 +521,8 @@ namespace BetterLab
         {
             try
             {
-                // Fog: the weather's fog replaces the level's. With none, fog that the level did not have goes off.
+                // Fog: the weather's fog replaces the level's. With none, the level's own fog comes
+                // back, and fog that the level did not have goes off.
                 if (cur.fog > 0.00005f)
                 {
                     if (!RenderSettings.fog) RenderSettings.fog = true;
@@ -530,7 +531,11 @@ namespace BetterLab
                     RenderSettings.fogDensity = cur.fog;
                     RenderSettings.fogColor = cur.fogColor;
                 }
-                else if (RenderSettings.fog && !lvFog) RenderSettings.fog = false;
+                else if (lvFog)
+                {
+                    RenderSettings.fogMode = lvFogMode; RenderSettings.fogDensity = lvFogDensity; RenderSettings.fogColor = lvFogColor;
+                }
+                else if (RenderSettings.fog) RenderSettings.fog = false;
 
                 if (sun != null)
                 {

@@ -46,6 +46,12 @@ public class WeatherTests
         Mod.Run("Weather Level", "wait 6");
         Assert.Equal("0.002 RGBA(0.620, 0.700, 0.780, 1.000) 1.5 False False", Mod.Show(RenderSettings.fogDensity, RenderSettings.fogColor,
             Mod.Find<Light>("Sun").intensity, dome.activeSelf, RainGo.activeSelf));
+
+        // A level's own linear fog comes back when a fog-free weather follows a foggy one.
+        Mod.Run("level");
+        RenderSettings.fogMode = FogMode.Linear;
+        Mod.Run("wait 4", "Weather Fog", "wait 6", "Weather Sunny", "wait 6");
+        Assert.Equal("Linear 0.002 RGBA(0.620, 0.700, 0.780, 1.000)", Mod.Show(RenderSettings.fogMode, RenderSettings.fogDensity, RenderSettings.fogColor));
     }
 
     private static Vector3 Player(float up) => new(0f, 1.7f + up, 0f);
