@@ -195,9 +195,7 @@ public static partial class Pipeline
                 {
                     var t = kv.Value.tex;
                     if (t == null) continue;
-                    // Restoring sets the bias to 0 rather than a captured value, matching the 0
-                    // stored in texOrig.
-                    t.mipMapBias = 0f;
+                    t.mipMapBias = kv.Value.bias;
                     t.anisoLevel = kv.Value.aniso;
                     restored++;
                 }
@@ -219,9 +217,9 @@ public static partial class Pipeline
                     if (n.StartsWith("Lightmap", StringComparison.OrdinalIgnoreCase) ||
                         n.Contains("_lightmap", StringComparison.OrdinalIgnoreCase)) continue;
                     // Only the first sighting is recorded, so repeated passes keep the true
-                    // original aniso level instead of the raised 16.
+                    // original bias and aniso level instead of the ones set here.
                     if (!texOrig.ContainsKey(tex.Pointer))
-                        texOrig[tex.Pointer] = (tex, 0f, tex.anisoLevel);
+                        texOrig[tex.Pointer] = (tex, tex.mipMapBias, tex.anisoLevel);
                     tex.mipMapBias = bias;
                     // Aniso is only raised, never lowered, so textures already above 16 keep their
                     // level.
