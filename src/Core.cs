@@ -190,8 +190,8 @@ public sealed partial class Core : MelonMod
         presetEl = root.CreateEnum("Preset", new Color(1f, 0.8f, 0.2f), Settings.Preset, (Enum v) =>
         {
             var p = (Preset)v;
-            // Choosing Custom keeps the current values; only named presets overwrite them.
-            if (p == Preset.Custom) return;
+            // Choosing Custom keeps the current values and stores Custom; only named presets overwrite them.
+            if (p == Preset.Custom) { Settings.Preset = p; return; }
             Presets.Apply(p);
             SyncMenu();
             texDirty = true;
