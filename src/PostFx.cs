@@ -1,4 +1,3 @@
-using BoneLib;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;

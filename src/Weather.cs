@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BoneLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
