@@ -262,7 +262,6 @@ namespace BetterLab
                 Off(mk.quality);
             else
             {
-                var qq = mk.quality;
                 Il2CppMK.Glow.Quality gq;
                 switch (q)
                 {
@@ -271,7 +270,7 @@ namespace BetterLab
                     case Quality4.High: gq = Il2CppMK.Glow.Quality.High; break;
                     default: gq = Il2CppMK.Glow.Quality.Ultra; break;
                 }
-                P(qq, gq);
+                P(mk.quality, gq);
             }
 
             if (on && Settings.LensFlare)
@@ -404,8 +403,6 @@ namespace BetterLab
             float contrast = (on ? Settings.Contrast : 0f) + w.contrast;
             float saturation = (on ? Settings.Saturation : 0f) + w.saturation;
 
-            bool any = Weather.Active;
-
             if (color != null)
             {
                 // These are the map's own values plus our adjustment, so
@@ -421,7 +418,7 @@ namespace BetterLab
                     Base<ColorAdjustments>(c => c.saturation, 0f) + saturation, -100f, 100f);
                 // The colour filter is multiplied, not added. With white as the default, a level
                 // that has no filter gets exactly the weather colour.
-                if (on && any) P(color.colorFilter, BaseColor<ColorAdjustments>(c => c.colorFilter, Color.white) * w.filter);
+                if (on && Weather.Active) P(color.colorFilter, BaseColor<ColorAdjustments>(c => c.colorFilter, Color.white) * w.filter);
                 else Off(color.colorFilter);
             }
 

@@ -265,8 +265,7 @@ namespace BetterLab
         {
             try
             {
-                var b = l.bakingOutput;
-                return b.lightmapBakeType.ToString();
+                return l.bakingOutput.lightmapBakeType.ToString();
             }
             catch { return "?"; }
         }
@@ -628,7 +627,7 @@ namespace BetterLab
             var head = BoneLib.Player.Head;
             if (head == null) return;
 
-            var vel = new Vector3(headVel.x, 0f, headVel.z) * 1.0f;
+            var vel = new Vector3(headVel.x, 0f, headVel.z);
             // Lead is capped at 30 m so fast movement cannot throw the emitter out of view.
             if (vel.sqrMagnitude > 30f * 30f) vel = vel.normalized * 30f;
 
