@@ -333,47 +333,47 @@ namespace BetterLab
                 return;
             }
 
-            P(hbao.mode, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Mode.LitAO);
-            P(hbao.perPixelNormals, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.PerPixelNormals.Camera);
+            P(hbao.mode, HBAO.Mode.LitAO);
+            P(hbao.perPixelNormals, HBAO.PerPixelNormals.Camera);
             // Structured noise instead of the default dither.
-            P(hbao.noiseType, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.NoiseType.InterleavedGradientNoise);
+            P(hbao.noiseType, HBAO.NoiseType.InterleavedGradientNoise);
             P(hbao.bias, 0.172f);
 
             switch (m)
             {
                 case AoMode.Low:
-                    P(hbao.quality, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Low);
-                    P(hbao.resolution, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Half);
+                    P(hbao.quality, HBAO.Quality.Low);
+                    P(hbao.resolution, HBAO.Resolution.Half);
                     P(hbao.intensity, 1.5f);
                     P(hbao.radius, 0.3f);
-                    P(hbao.blurType, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.Narrow);
+                    P(hbao.blurType, HBAO.BlurType.Narrow);
                     P(hbao.useMultiBounce, true);
                     P(hbao.colorBleedingEnabled, false);
                     break;
                 case AoMode.Medium:
-                    P(hbao.quality, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Medium);
-                    P(hbao.resolution, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Full);
+                    P(hbao.quality, HBAO.Quality.Medium);
+                    P(hbao.resolution, HBAO.Resolution.Full);
                     P(hbao.intensity, 1.8f);
                     P(hbao.radius, 0.3f);
-                    P(hbao.blurType, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.Narrow);
+                    P(hbao.blurType, HBAO.BlurType.Narrow);
                     P(hbao.useMultiBounce, true);
                     P(hbao.colorBleedingEnabled, false);
                     break;
                 case AoMode.High:
-                    P(hbao.quality, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Highest);
-                    P(hbao.resolution, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Full);
+                    P(hbao.quality, HBAO.Quality.Highest);
+                    P(hbao.resolution, HBAO.Resolution.Full);
                     P(hbao.intensity, 2.1f);
                     P(hbao.radius, 0.35f);
-                    P(hbao.blurType, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.Narrow);
+                    P(hbao.blurType, HBAO.BlurType.Narrow);
                     P(hbao.useMultiBounce, true);
                     P(hbao.colorBleedingEnabled, false);
                     break;
                 case AoMode.UltraGI:
-                    P(hbao.quality, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Highest);
-                    P(hbao.resolution, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Full);
+                    P(hbao.quality, HBAO.Quality.Highest);
+                    P(hbao.resolution, HBAO.Resolution.Full);
                     P(hbao.intensity, 2.2f);
                     P(hbao.radius, 0.45f);
-                    P(hbao.blurType, Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.Medium);
+                    P(hbao.blurType, HBAO.BlurType.Medium);
                     P(hbao.useMultiBounce, true);
                     P(hbao.colorBleedingEnabled, true);
                     // Saturation is only set in UltraGI. In the lower modes it keeps whatever the
