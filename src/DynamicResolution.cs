@@ -162,9 +162,9 @@ public static class DynamicResolution
 
     private static float Snap(float hz)
     {
-        float[] g = { 60, 72, 80, 90, 120, 144 };
+        float[] rates = { 60, 72, 80, 90, 120, 144 };
         float best = hz, bestd = 1e9f;
-        foreach (var r in g) if (Mathf.Abs(r - hz) < bestd) { bestd = Mathf.Abs(r - hz); best = r; }
+        foreach (var r in rates) if (Mathf.Abs(r - hz) < bestd) { bestd = Mathf.Abs(r - hz); best = r; }
         // Only snaps within 6 Hz of a standard rate; 100 Hz stays 100, 86 snaps to 90.
         return bestd < 6f ? best : hz;
     }

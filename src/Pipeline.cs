@@ -237,30 +237,30 @@ public static partial class Pipeline
     /// </summary>
     public static void RestoreAll()
     {
-        foreach (var kv in origs.Values)
+        foreach (var o in origs.Values)
         {
-            var a = kv.asset;
+            var a = o.asset;
             if (a == null) continue;
             try
             {
                 // Render scale and MSAA are only written when different, to avoid needless
                 // reassignment.
-                if (Mathf.Abs(a.renderScale - kv.renderScale) > 0.004f) a.renderScale = kv.renderScale;
-                if (a.msaaSampleCount != kv.msaa) a.msaaSampleCount = kv.msaa;
-                a.shadowDistance = kv.shadowDistance;
-                a.m_ShadowCascadeCount = kv.cascades;
-                a.m_CascadeBorder = kv.cascadeBorder;
-                a.m_MainLightShadowmapResolution = kv.mainShadowRes;
-                a.m_AdditionalLightsShadowmapResolution = kv.addShadowRes;
-                a.m_AdditionalLightsPerObjectLimit = kv.lightsPerObject;
-                a.m_SoftShadowsSupported = kv.soft;
-                a.m_EnableSSR = kv.ssr;
-                a.m_MaxSsrSteps = kv.ssrSteps;
-                a.m_SsrMinMip = kv.ssrMinMip;
-                a.m_SsrHitRadius = kv.ssrHit;
-                a.m_UpscalingFilter = (UpscalingFilterSelection)kv.upscaling;
-                a.m_FsrOverrideSharpness = kv.fsrOverride;
-                a.m_FsrSharpness = kv.fsrSharp;
+                if (Mathf.Abs(a.renderScale - o.renderScale) > 0.004f) a.renderScale = o.renderScale;
+                if (a.msaaSampleCount != o.msaa) a.msaaSampleCount = o.msaa;
+                a.shadowDistance = o.shadowDistance;
+                a.m_ShadowCascadeCount = o.cascades;
+                a.m_CascadeBorder = o.cascadeBorder;
+                a.m_MainLightShadowmapResolution = o.mainShadowRes;
+                a.m_AdditionalLightsShadowmapResolution = o.addShadowRes;
+                a.m_AdditionalLightsPerObjectLimit = o.lightsPerObject;
+                a.m_SoftShadowsSupported = o.soft;
+                a.m_EnableSSR = o.ssr;
+                a.m_MaxSsrSteps = o.ssrSteps;
+                a.m_SsrMinMip = o.ssrMinMip;
+                a.m_SsrHitRadius = o.ssrHit;
+                a.m_UpscalingFilter = (UpscalingFilterSelection)o.upscaling;
+                a.m_FsrOverrideSharpness = o.fsrOverride;
+                a.m_FsrSharpness = o.fsrSharp;
             }
             catch (Exception e) { Core.Warn("restore: " + e.Message); }
         }

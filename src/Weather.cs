@@ -256,12 +256,12 @@ namespace BetterLab
                 if (sun != null) { sunIntensity = sun.intensity; sunColor = sun.color; }
                 levelCaptured = true;
                 MelonLogger.Msg($"BetterLab: level fog {(lvFog ? $"{lvFogMode} {lvFogDensity:0.0000}" : "off")} color {lvFogColor}, " +
-                    $"sun {(sun != null ? $"'{sun.name}' {sunIntensity:0.00} baked={IsBaked(sun)}" : "none")}");
+                    $"sun {(sun != null ? $"'{sun.name}' {sunIntensity:0.00} baked={BakeType(sun)}" : "none")}");
             }
             catch (Exception e) { Core.Warn("level capture: " + e.Message); }
         }
 
-        static string IsBaked(Light l)
+        static string BakeType(Light l)
         {
             try
             {
