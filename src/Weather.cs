@@ -758,14 +758,14 @@ namespace BetterLab
             else nextStrike = Mathf.Max(nextStrike, now + 4f);   // nothing banked during a pause or a dry spell
 
             float e = now - strikeAt;
-            float flashB = 0f;
+            float pulses = 0f;
             if (e >= 0f && e < .9f)
             {
                 // The pulse peaks sum to at most 2.35 when they overlap, but the pulses shown do
                 // not overlap, so the largest single peak is 1.
-                flashB = Pulse(e, 0f, .07f, 1f) + Pulse(e, .12f, .05f, .35f) + Pulse(e, .22f, .12f, .75f) + Pulse(e, .5f, .2f, .25f);
+                pulses = Pulse(e, 0f, .07f, 1f) + Pulse(e, .12f, .05f, .35f) + Pulse(e, .22f, .12f, .75f) + Pulse(e, .5f, .2f, .25f);
             }
-            flash = flashB * strikePower;
+            flash = pulses * strikePower;
 
             if (bolt != null)
             {
