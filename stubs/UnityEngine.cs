@@ -546,25 +546,27 @@ namespace UnityEngine.Rendering
 
     public sealed class VolumeStack
     {
+        /// <summary>The stack's one component of each type, with a copy that keeps the defaults.</summary>
+        private readonly Dictionary<Type, (VolumeComponent own, VolumeParameter[] defaults)> held = new();
+
         /// <summary>
         /// Each parameter takes the value of the highest-priority active global volume that
         /// overrides it, else the component's default.
         /// </summary>
         public VolumeComponent GetComponent(Il2CppSystem.Type type)
         {
-            var c = (VolumeComponent)Activator.CreateInstance(type.SystemType);
-            var mine = c.Parameters;
+            if (!held.TryGetValue(type.SystemType, out var c))
+                held[type.SystemType] = c = ((VolumeComponent)Activator.CreateInstance(type.SystemType),
+                    ((VolumeComponent)Activator.CreateInstance(type.SystemType)).Parameters);
+            var mine = c.own.Parameters;
             var theirs = VolumeManager.instance.m_Volumes.Where(v => v.isActiveAndEnabled && v.isGlobal && v.weight > 0)
                 .OrderByDescending(v => v.priority)
                 .Select(v => (v.HasInstantiatedProfile() ? v.profile : v.sharedProfile)?.components
                     .FirstOrDefault(x => x.active && x.GetType() == type.SystemType)?.Parameters)
                 .Where(p => p != null).ToList();
             for (int i = 0; i < mine.Length; i++)
-            {
-                var from = theirs.Select(p => p[i]).FirstOrDefault(p => p.overrideState);
-                if (from != null) mine[i].Take(from);
-            }
-            return c;
+                mine[i].Take(theirs.Select(p => p[i]).FirstOrDefault(p => p.overrideState) ?? c.defaults[i]);
+            return c.own;
         }
     }
 }
